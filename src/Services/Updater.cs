@@ -1,0 +1,3 @@
+namespace SelreTra.Services;
+
+public sealed record UpdateInfo(Version Version, string DownloadUrl, string Notes, DateOnly? Released);
