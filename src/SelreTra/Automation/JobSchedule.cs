@@ -1,5 +1,8 @@
 namespace SelreTra.Automation;
 
+/// <summary>In the order of the Jobs window's schedule list.</summary>
+public enum ScheduleKind { Manual, EveryMinutes, Hourly, Daily, Weekly }
+
 public sealed class JobSchedule
 {
     public ScheduleKind Kind { get; set; } = ScheduleKind.Manual;

@@ -76,7 +76,7 @@ public sealed class CliOptions
             Name = (direction == TransferDirection.Upload ? "upload" : "download") + " (command line)",
             SiteId = site.Id,
             Direction = direction,
-            Mode = _flags.Contains("all") ? JobMode.All : JobMode.NewOrChanged,
+            Mode = _flags.Contains("all") ? JobMode.AllFiles : JobMode.NewAndChanged,
             LocalPath = Path.GetFullPath(Required("local")),
             RemotePath = Required("remote"),
             IncludeSubfolders = !_flags.Contains("no-subfolders"),

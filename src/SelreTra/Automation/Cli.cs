@@ -218,7 +218,7 @@ public static class Cli
     /// <summary>A windowed program has no console of its own; attach to the caller's so output is visible when run from cmd.</summary>
     private static void AttachToParentConsole()
     {
-        if (Console.IsOutputRedirected && Console.IsErrorRedirected) return;
+        if (!OperatingSystem.IsWindows() || Console.IsOutputRedirected && Console.IsErrorRedirected) return;
         if (!AttachConsole(-1)) return;
         Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
