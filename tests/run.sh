@@ -3,5 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+bash tests/servers.sh start
+trap 'bash tests/servers.sh stop' EXIT
 dotnet build src/SelreTra -f net10.0
 dotnet test tests/SelreTra.Tests

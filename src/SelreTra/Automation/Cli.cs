@@ -206,7 +206,7 @@ public static class Cli
             jobsFile.EnableRaisingEvents = true;
 
             if (watcher.Count == 0) { log("No jobs have \"watch this folder\" switched on."); return 0; }
-            await watcher.RunAsync(stop.Token);
+            watcher.RunAsync(stop.Token).GetAwaiter().GetResult();     // on this thread: the mutex is released by the thread that owns it
             return 0;
         }
         finally
