@@ -56,6 +56,9 @@ public class TransferTests
 
     [Theory]
     [InlineData(Protocol.Sftp)]
+    [InlineData(Protocol.Ftp)]
+    [InlineData(Protocol.FtpsExplicit)]
+    [InlineData(Protocol.FtpsImplicit)]
     public void FolderGoesUpAndComesBack(Protocol protocol)
     {
         using var cli = Host(Site(protocol));
@@ -85,7 +88,7 @@ public class TransferTests
         var back = Path.Combine(cli.Home, "back");
         var download = cli.Run("download", "--site", "test", "--local", back, "--remote", remote);
         Assert.True(download.Code == 0, download.Out + download.Err);
-        AssertSameTree(local, back, times: true);
+        AssertSameTree(local, back, times: protocol == Protocol.Sftp);
 
         Assert.Contains("Uploaded x/y/z/d.txt", File.ReadAllText(Directory.GetFiles(Path.Combine(cli.Data, "logs")).Single()));
         Assert.Contains(",Job: download (command line),Download,test,127.0.0.1:", File.ReadAllText(Path.Combine(cli.Data, "audit.csv")));

@@ -26,7 +26,7 @@ public static class RemoteClientFactory
     public static IRemoteClient Create(SiteProfile site, ClientContext context) => site.Protocol switch
     {
         Protocol.Sftp => new SftpRemoteClient(site, context),
-        _ => throw new NotSupportedException($"{ProtocolInfo.For(site.Protocol).Label} is not supported yet."),
+        _ => new FtpRemoteClient(site, context),
     };
 }
 
