@@ -1,3 +1,4 @@
+using System.IO;
 using SelreTra.Models;
 using SelreTra.Protocols;
 

@@ -1,10 +1,11 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using SelreTra.Models;
 using SelreTra.Mvvm;
 using SelreTra.Protocols;
 using SelreTra.Services;
-using SelreTra.Views.Dialogs;
+using SelreTra.Views;
 
 namespace SelreTra.ViewModels;
 
@@ -112,7 +113,7 @@ public sealed class SessionViewModel : ObservableObject
             }
 
             AddLog(LogKind.Status, $"Connecting to {site.Endpoint} using {ProtocolInfo.For(site.Protocol).Label}...");
-            if (site.Protocol == ConnectionProtocol.Ftp)
+            if (site.Protocol == Protocol.Ftp)
             {
                 AddLog(LogKind.Status, "Plain FTP is not encrypted: the password and files are sent in clear text.");
             }

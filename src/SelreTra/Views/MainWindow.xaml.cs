@@ -254,7 +254,7 @@ public partial class MainWindow : Window
     private async Task CloseTabAsync(SessionViewModel session)
     {
         bool hasTransfers = _vm.Queue.Items.Any(i => i.Session == session &&
-            i.Status is TransferStatus.Queued or TransferStatus.Running);
+            i.Status is TransferStatus.Queued or TransferStatus.Active);
         if (hasTransfers && !Dialogs.Confirm(
                 $"\"{session.Title}\" still has transfers in the queue. Close the tab and cancel them?",
                 "SelreTra"))
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
 
     private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
     {
-        bool busy = _vm.Queue.Items.Any(i => i.Status is TransferStatus.Queued or TransferStatus.Running);
+        bool busy = _vm.Queue.Items.Any(i => i.Status is TransferStatus.Queued or TransferStatus.Active);
         if (busy && !Dialogs.Confirm(
                 "Transfers are still in progress. Quit and cancel them?", "SelreTra"))
         {
