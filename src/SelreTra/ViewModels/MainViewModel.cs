@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Net.Http;
 using SelreTra.Licensing;
 using SelreTra.Models;
 using SelreTra.Mvvm;
@@ -63,6 +64,22 @@ public sealed class MainViewModel : ObservableObject
     }
 
     public bool HasUpdate => AvailableUpdate is not null;
+
+    /// <summary>
+    /// Asks the feed for a newer version. The quiet check at start swallows network and feed errors; the user's own
+    /// check lets them through to be shown.
+    /// </summary>
+    public async Task CheckForUpdatesAsync(bool userInitiated)
+    {
+        try
+        {
+            AvailableUpdate = await Updater.CheckAsync(Settings.UpdateFeedUrl, CancellationToken.None);
+        }
+        catch (Exception ex) when (!userInitiated && ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException
+                                       or InvalidOperationException or UriFormatException)
+        {
+        }
+    }
 
     public string UpdateBannerText
     {
