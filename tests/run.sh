@@ -5,5 +5,6 @@ cd "$(dirname "$0")/.."
 
 bash tests/servers.sh start
 trap 'bash tests/servers.sh stop' EXIT
+dotnet build src/SelreTra -f net10.0-windows
 dotnet build src/SelreTra -f net10.0
 dotnet test tests/SelreTra.Tests

@@ -72,7 +72,7 @@ public partial class JobsWindow : Window
             VerifyBox.IsChecked = job?.Verify ?? false;
             MoveBox.IsChecked = job?.DeleteSourceAfterTransfer ?? false;
 
-            ScheduleBox.SelectedIndex = (int)(job?.Schedule.Kind ?? ScheduleKind.None);
+            ScheduleBox.SelectedIndex = (int)(job?.Schedule.Kind ?? ScheduleKind.Manual);
             IntervalBox.Text = (job?.Schedule.Interval ?? 15).ToString();
             TimeBox.Text = job?.Schedule.Time ?? "02:00";
             for (var i = 0; i < _dayBoxes.Length; i++)
@@ -117,7 +117,7 @@ public partial class JobsWindow : Window
         var kind = (ScheduleKind)Math.Max(0, ScheduleBox.SelectedIndex);
 
         ExistsLabel.IsEnabled = ExistsBox.IsEnabled = ModeBox.SelectedIndex == 1;
-        var everyMinutes = kind is ScheduleKind.Minutely or ScheduleKind.Hourly;
+        var everyMinutes = kind is ScheduleKind.EveryMinutes or ScheduleKind.Hourly;
         IntervalLabel.Visibility = IntervalBox.Visibility = IntervalUnit.Visibility =
             everyMinutes ? Visibility.Visible : Visibility.Collapsed;
         IntervalUnit.Text = kind == ScheduleKind.Hourly ? "hours" : "minutes";
@@ -174,7 +174,7 @@ public partial class JobsWindow : Window
         var copy = job.Clone();
         copy.Id = Guid.NewGuid();
         copy.Name = UniqueName(job.Name + " (copy)");
-        copy.Schedule.Kind = ScheduleKind.None;     // a copy doesn't inherit the schedule or the watch
+        copy.Schedule.Kind = ScheduleKind.Manual;     // a copy doesn't inherit the schedule or the watch
         copy.Watch = false;
         Add(copy);
     }
@@ -227,6 +227,37 @@ public partial class JobsWindow : Window
     {
         Directory.CreateDirectory(JobLog.Folder);
         Dialogs.OpenUrl(JobLog.Folder);
+    }
+
+    /// <summary>
+    /// Stores the editor, refuses a job that can't run (with the job selected), then writes jobs.json and the schedules.
+    /// </summary>
+    private bool Save()
+    {
+        StoreJob();
+        foreach (var job in _jobs)
+        {
+            var problem =
+                job.Name.Length == 0 ? "Give the job a name." :
+                _jobs.Any(j => j != job && j.Name.Equals(job.Name, StringComparison.OrdinalIgnoreCase)) ? $"There is another job called \"{job.Name}\"." :
+                _sites.All(s => s.Id != job.SiteId) ? $"Choose the site for \"{job.Name}\"." :
+                job.LocalPath.Length == 0 ? $"Choose the local folder for \"{job.Name}\"." : null;
+            if (problem is null && job.Schedule.Kind is ScheduleKind.Daily or ScheduleKind.Weekly)
+            {
+                try { JobScheduler.NormaliseTime(job.Schedule.Time); }
+                catch (FormatException ex) { problem = ex.Message; }
+            }
+            if (problem is null) continue;
+            JobList.SelectedItem = job;
+            Dialogs.Error(problem);
+            return false;
+        }
+
+        _store.Jobs = _jobs.Select(j => j.Clone()).ToList();
+        _store.Save();
+        var problems = JobScheduler.Apply(_store.Jobs);
+        if (problems.Count > 0) Dialogs.Error("The jobs were saved, but:\n\n" + string.Join("\n", problems));
+        return true;
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e)
