@@ -69,11 +69,11 @@ public sealed class LicenseManager
         try
         {
             var info = JsonSerializer.Deserialize<LicenseInfo>(payload);
-            if (info is null || info.Serial.Length == 0 || info.LicensedTo.Length == 0 || info.Seats < 1)
+            if (info is null || string.IsNullOrWhiteSpace(info.Serial) || string.IsNullOrWhiteSpace(info.LicensedTo) || info.Seats < 1)
                 throw new LicenseException("The licence key is not valid.");
             return info;
         }
-        catch (Exception ex) when (ex is JsonException or NullReferenceException)
+        catch (JsonException)
         {
             throw new LicenseException("The licence key is not valid.");
         }

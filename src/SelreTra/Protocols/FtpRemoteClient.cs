@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Security.Authentication;
 using System.Security.Cryptography;
 using FluentFTP;
 using FluentFTP.Proxy.AsyncProxy;
@@ -39,7 +38,6 @@ public sealed class FtpRemoteClient : IRemoteClient
             Protocol.FtpsImplicit => FtpEncryptionMode.Implicit,
             _ => FtpEncryptionMode.None,
         };
-        _client.Config.SslProtocols = SslProtocols.None;      // what the system allows
         _client.ValidateCertificate += OnCertificate;
         if (context.Log is { } log)
             _client.LegacyLogger = (level, message) => log(level == FtpTraceLevel.Error ? LogKind.Error : LogKind.Status, message.Trim());

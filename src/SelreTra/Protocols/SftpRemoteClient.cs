@@ -77,7 +77,7 @@ public sealed class SftpRemoteClient : IRemoteClient
         foreach (var prompt in e.Prompts)
         {
             var answer = _context.Interact?.Invoke(new LoginQuestion(_site, prompt.Request.Trim(), prompt.IsEchoed))
-                ?? throw new SshAuthenticationException($"The server asks \"{prompt.Request.Trim()}\" and there is no one to answer it. Save a password or key for the site.");
+                ?? throw new SshAuthenticationException($"The server asks \"{prompt.Request.Trim()}\" and there is no one here to answer it: check the site's password or key.");
             prompt.Response = answer;
         }
     }
