@@ -30,11 +30,13 @@ public sealed class CliHost : IDisposable
         return (process.ExitCode, output.Result, error.Result);
     }
 
-    /// <summary>Writes a data file as a user would edit it.</summary>
+    /// <summary>Writes a data file whole, as the program saves its files, so a running watch never reads half of it.</summary>
     public void Write(string name, object content)
     {
         Directory.CreateDirectory(Data);
-        File.WriteAllText(Path.Combine(Data, name), content as string ?? JsonSerializer.Serialize(content));
+        var path = Path.Combine(Data, name);
+        File.WriteAllText(path + ".tmp", content as string ?? JsonSerializer.Serialize(content));
+        File.Move(path + ".tmp", path, overwrite: true);
     }
 
     public void Dispose()
