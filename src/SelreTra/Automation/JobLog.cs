@@ -1,3 +1,4 @@
+using System.IO;
 using SelreTra.Services;
 
 namespace SelreTra.Automation;
@@ -15,8 +16,8 @@ public static class JobLog
     {
         lock (Gate)
         {
-            System.IO.Directory.CreateDirectory(Folder);
-            System.IO.File.AppendAllText(System.IO.Path.Combine(Folder, $"{DateTime.Now:yyyy-MM-dd}.log"), line + Environment.NewLine);
+            Directory.CreateDirectory(Folder);
+            File.AppendAllText(Path.Combine(Folder, $"{DateTime.Now:yyyy-MM-dd}.log"), line + Environment.NewLine);
         }
     }
 }

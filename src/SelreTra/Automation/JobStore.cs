@@ -18,14 +18,3 @@ public sealed class JobStore
         Jobs.FirstOrDefault(j => j.Name.Equals(nameOrId.Trim(), StringComparison.OrdinalIgnoreCase))
         ?? (Guid.TryParse(nameOrId, out var id) ? Jobs.FirstOrDefault(j => j.Id == id) : null);
 }
-
-public static class JobHost
-{
-    /// <summary>
-    /// A runner whose connections are made for the site with its own log left out, as the queue's worker
-    /// connections are: the job's log says what was moved, not the protocol's chatter.
-    /// </summary>
-    public static JobRunner CreateRunner(Models.SiteProfile site, AppSettings settings, TrustStore trust, AuditLog audit,
-        Action<Models.LogKind, string> log) =>
-        new(() => Protocols.RemoteClientFactory.Create(site, new Protocols.ClientContext(trust, settings.Proxy, null, null)), audit, log);
-}
