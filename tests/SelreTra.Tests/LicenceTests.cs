@@ -24,5 +24,14 @@ public class LicenceTests
         Assert.Equal(LicenseState.Trial, licence.Status.State);
     }
 
+    [Fact]
+    public void TrialStartLaterThanNowEndsTheTrial()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(folder, "trial.dat"), "9999-12-31");
+        var status = new LicenseManager(folder, allowTrial: true).Status;
+        Assert.Equal((LicenseState.TrialExpired, false), (status.State, status.CanConnect));
+    }
+
     private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -135,9 +135,9 @@ public sealed class LicenseManager
     private DateTime TrialStart()
     {
         if (File.Exists(_trialFile) && DateTime.TryParse(File.ReadAllText(_trialFile).Trim(), CultureInfo.InvariantCulture,
-                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var start))
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var start) && start <= DateTime.UtcNow)
             return start;
-        if (File.Exists(_trialFile)) return DateTime.MinValue;      // a record that was tampered with ends the trial
+        if (File.Exists(_trialFile)) return DateTime.MinValue;      // a record that was tampered with, or starts later than now, ends the trial
         var now = DateTime.UtcNow;
         File.WriteAllText(_trialFile, now.ToString("o", CultureInfo.InvariantCulture));
         return now;

@@ -24,7 +24,7 @@ public sealed class TransferItem : ObservableObject
     public CancellationTokenSource? Cancellation { get; set; }
 
     private TransferStatus _status;
-    public TransferStatus Status { get => _status; set => Set(ref _status, value); }
+    public TransferStatus Status { get => _status; set { if (Set(ref _status, value)) OnPropertyChanged(nameof(Percent)); } }
 
     private string _error = "";
     public string Error { get => _error; set => Set(ref _error, value); }

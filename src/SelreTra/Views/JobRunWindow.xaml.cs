@@ -19,10 +19,18 @@ public partial class JobRunWindow : Window
         Loaded += async (_, _) =>
         {
             Log(LogKind.Status, $"--- {job.Name}: {job.Direction} {job.LocalPath} {(job.Direction == TransferDirection.Upload ? "->" : "<-")} {site.DisplayName}:{job.RemotePath}");
-            var runner = JobHost.CreateRunner(site, vm.Settings, vm.Trust, vm.Audit, Log);
-            var result = await Task.Run(() => runner.RunAsync(job, site, _cts.Token));
+            if (!vm.License.Status.CanConnect)
+            {
+                StatusText.Text = $"{vm.License.Status.Summary}. Use Help > Licence to enter a licence key.";
+                Log(LogKind.Error, StatusText.Text);
+            }
+            else
+            {
+                var runner = JobHost.CreateRunner(site, vm.Settings, vm.Trust, vm.Audit, Log);
+                var result = await Task.Run(() => runner.RunAsync(job, site, _cts.Token));
+                StatusText.Text = result.Summary;
+            }
             _finished = true;
-            StatusText.Text = result.Summary;
             CancelButton.Content = "Close";
             CancelButton.IsEnabled = true;
         };
