@@ -129,7 +129,7 @@ public class RulesTests
 
         using var stop = new CancellationTokenSource();
         var running = watcher.RunAsync(stop.Token);
-        await Task.Delay(1500);                     // the first run picks up what is there already
+        await Until(() => runs.Count > 0);          // the first run picks up what is there already
         Assert.Single(runs);
 
         var lastWrite = DateTime.UtcNow;
@@ -137,12 +137,20 @@ public class RulesTests
         {
             File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "x");
             lastWrite = DateTime.UtcNow;
-            await Task.Delay(200);
+            Thread.Sleep(200);                      // not at the mercy of a busy thread pool, as an await is
         }
-        await Task.Delay(2000);
+        await Until(() => runs.Count > 1);
+        await Task.Delay(1500);                     // and no second run for the same burst
         stop.Cancel();
         await running;
         Assert.Equal(2, runs.Count);
         Assert.True(runs[1] - lastWrite >= TimeSpan.FromMilliseconds(700));
+    }
+
+    /// <summary>The watcher's timings stretch while other tests keep the machine busy, so wait for the run, up to a limit.</summary>
+    private static async Task Until(Func<bool> done)
+    {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); !done() && clock.Elapsed < TimeSpan.FromSeconds(15);)
+            await Task.Delay(50);
     }
 }
