@@ -111,6 +111,7 @@ public class RulesTests
         var knownOnly = new TrustStore(file, new Policy { RequireKnownServers = true, KnownServersFile = approved }) { Prompt = r => TrustDecision.Always };
         Assert.True(knownOnly.Check("SSH host key", "sftp.example:22", "SHA256:pinned", ""));
         Assert.False(knownOnly.Check("SSH host key", "third.example:22", "SHA256:x", ""));
+        Assert.False(knownOnly.Check("SSH host key", "other.example:22", "SHA256:two", ""));    // saved by the user, not approved
         Assert.Contains("approved servers", knownOnly.LastRejection);
     }
 

@@ -109,7 +109,7 @@ public sealed class TransferQueue : ObservableObject
     {
         foreach (var item in Items.Where(i => i.Status is TransferStatus.Failed or TransferStatus.Cancelled).ToList())
         {
-            if (item.Transferred > 0) item.ExistsOverride = ExistsAction.Resume;
+            if (item.Transferred > 0) item.ExistsOverride = item.Transferred < item.Size ? ExistsAction.Resume : ExistsAction.Overwrite;
             item.Error = "";
             item.Status = TransferStatus.Queued;
             _pending.Enqueue(item);
@@ -266,7 +266,7 @@ public sealed class TransferQueue : ObservableObject
     {
         var resume = false;
 
-        if ((item.ExistsOverride ?? _batchAnswer ?? ExistsPolicy) != ExistsAction.Overwrite)
+        if ((item.ExistsOverride ?? (ExistsPolicy == ExistsAction.Ask ? _batchAnswer : null) ?? ExistsPolicy) != ExistsAction.Overwrite)
         {
             var existing = await Task.Run(() => client.StatFileAsync(item.RemotePath, ct), ct);
             if (existing is not null)
@@ -311,7 +311,7 @@ public sealed class TransferQueue : ObservableObject
     }
 
     /// <summary>
-    /// The per-item answer wins (a retried transfer resumes), then the configured policy. Only when
+    /// The per-item answer wins (a retried transfer resumes, or starts again once it was all sent), then the configured policy. Only when
     /// that says Ask does the batch answer chosen by a previous prompt apply, or else the user get
     /// asked — and then once for the whole batch.
     /// </summary>

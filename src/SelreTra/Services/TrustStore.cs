@@ -74,7 +74,7 @@ public sealed class TrustStore
         {
             if (_approved.TryGetValue(endpoint, out var pinned) && pinned.Contains(Normalise(fingerprint))) return true;
             _saved.TryGetValue(key, out var known);
-            if (known == fingerprint) return true;
+            if (known == fingerprint && !_knownOnly) return true;
             if (_session.Contains($"{key}|{fingerprint}")) return true;
 
             var changed = known is not null || pinned is not null;

@@ -50,15 +50,15 @@ public partial class PaneView : UserControl
 
     private async void NewFolder_Click(object sender, RoutedEventArgs e)
     {
-        if (Dialogs.Prompt("New folder", "Name of the new folder:", "", isSecret: false) is { Length: > 0 } name)
-            await Pane.CreateDirectoryAsync(name.Trim());
+        if (Dialogs.Prompt("New folder", "Name of the new folder:", "", isSecret: false)?.Trim() is { Length: > 0 } name)
+            await Pane.CreateDirectoryAsync(name);
     }
 
     private async void Rename_Click(object sender, RoutedEventArgs e)
     {
         if (Selected is not [var entry]) return;
-        if (Dialogs.Prompt("Rename", $"New name for {entry.Name}:", entry.Name, isSecret: false) is { Length: > 0 } name && name != entry.Name)
-            await Pane.RenameAsync(entry, name.Trim());
+        if (Dialogs.Prompt("Rename", $"New name for {entry.Name}:", entry.Name, isSecret: false)?.Trim() is { Length: > 0 } name && name != entry.Name)
+            await Pane.RenameAsync(entry, name);
     }
 
     private async void Delete_Click(object sender, RoutedEventArgs e)

@@ -71,7 +71,14 @@ public partial class SiteManagerWindow : Window
     private void SiteList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_loading) return;
-        StoreSite();
+        if (!StoreSite())
+        {
+            // Back to the site with the wrong field, so what was typed is not lost.
+            _loading = true;
+            SiteList.SelectedItem = _shown;
+            _loading = false;
+            return;
+        }
         ShowSite();
     }
 

@@ -28,6 +28,7 @@ public partial class SyncWindow : Window
     private void Option_Changed(object sender, RoutedEventArgs e)
     {
         if (!IsLoaded) return;   // fires once during InitializeComponent
+        _cts?.Cancel();
         _plan = new List<SyncAction>();
         PlanList.ItemsSource = null;
         StartButton.IsEnabled = false;
@@ -62,6 +63,7 @@ public partial class SyncWindow : Window
                     (client, ct) => client.ListAsync(path, ct)),
                 _localRoot, _remoteRoot, direction,
                 options, progress, cts.Token);
+            cts.Token.ThrowIfCancellationRequested();
 
             _plan = plan;
             PlanList.ItemsSource = plan;
