@@ -311,9 +311,9 @@ public sealed class TransferQueue : ObservableObject
     }
 
     /// <summary>
-    /// The per-item answer wins (a retried transfer resumes, or starts again once it was all sent), then the configured policy. Only when
-    /// that says Ask does the batch answer chosen by a previous prompt apply, or else the user get
-    /// asked — and then once for the whole batch.
+    /// The per-item answer wins (a retried transfer resumes, or starts again once it was all sent), then
+    /// the configured policy. Only when that says Ask does the batch answer chosen by a previous prompt
+    /// apply, or else the user get asked — and then once for the whole batch.
     /// </summary>
     private async Task<ExistsAction> ResolveExistsAsync(
         TransferItem item, long existingSize, DateTime? existingModifiedUtc, CancellationToken ct)
