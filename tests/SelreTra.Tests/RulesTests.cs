@@ -68,7 +68,7 @@ public class RulesTests
             "/SC", "WEEKLY", "/D", "MON,SUN", "/ST", "09:05"], args);
 
         job.Schedule = new JobSchedule { Kind = ScheduleKind.EveryMinutes, Interval = 5000 };
-        Assert.Equal(["/SC", "MINUTE", "/MO", "1439"], JobScheduler.CreateArguments(job, "x")[^4..]);
+        Assert.Equal(["/SC", "MINUTE", "/MO", "1439"], JobScheduler.CreateArguments(job, "x")![^4..]);
         job.Schedule = new JobSchedule { Kind = ScheduleKind.Daily, Time = "24:00" };
         Assert.Throws<FormatException>(() => JobScheduler.CreateArguments(job, "x"));
 

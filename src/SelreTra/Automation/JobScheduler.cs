@@ -41,10 +41,10 @@ public static class JobScheduler
     /// The schtasks arguments for one schedule, or null for a job that is only
     /// run by hand. A malformed time throws FormatException.
     /// </summary>
-    public static List<string> CreateArguments(TransferJob job, string exePath)
+    public static List<string>? CreateArguments(TransferJob job, string exePath)
     {
         var s = job.Schedule;
-        if (s.Kind == ScheduleKind.Manual) return null!;
+        if (s.Kind == ScheduleKind.Manual) return null;
 
         var args = new List<string>
         {

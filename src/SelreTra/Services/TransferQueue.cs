@@ -160,7 +160,7 @@ public sealed class TransferQueue : ObservableObject
         foreach (var session in _touched)
         {
             session.ReleaseIdleWorkers();
-            session.RefreshAsync();
+            _ = session.RefreshAsync();
         }
 
         _touched.Clear();

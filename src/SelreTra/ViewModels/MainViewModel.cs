@@ -42,7 +42,7 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>Whether transfers are verified, by setting or policy.</summary>
     public bool VerifyTransfers => Settings.VerifyTransfers || Policy.Current.RequireVerification;
 
-    public ClientContext CreateContext(Action<LogKind, string> log) =>
+    public ClientContext CreateContext(Action<LogKind, string>? log) =>
         new(Trust, Settings.Proxy, Interact, log);
 
     public string LicenseSummary => License.Status.Summary;

@@ -197,7 +197,7 @@ public sealed class SessionViewModel : ObservableObject
         }
     }
 
-    private IRemoteClient CreateClient(SiteProfile site, bool logProtocol)
+    private IRemoteClient? CreateClient(SiteProfile site, bool logProtocol)
     {
         while (true)
         {
@@ -212,7 +212,7 @@ public sealed class SessionViewModel : ObservableObject
                 if (passphrase is null)
                 {
                     AddLog(LogKind.Error, "Connection cancelled: no passphrase given");
-                    return null!;
+                    return null;
                 }
 
                 site.KeyPassphrase = passphrase;
