@@ -614,7 +614,7 @@ public sealed class SessionViewModel : ObservableObject
                     local.CompareState = opposite.CompareState = CompareState.Different;
                 }
                 else if (local.ModifiedUtc is { } localTime && opposite.ModifiedUtc is { } remoteTime
-                         && Math.Abs((localTime - remoteTime).TotalSeconds) > 61d)
+                         && Math.Abs((localTime - remoteTime).TotalSeconds) > SyncPlanner.TimeToleranceSeconds)
                 {
                     (localTime > remoteTime ? local : opposite).CompareState = CompareState.Newer;
                 }

@@ -37,7 +37,7 @@ public partial class JobsWindow : Window
         DirectionBox.ItemsSource = new[] { "Upload to the site", "Download from the site" };
         ModeBox.ItemsSource = new[] { "Only new and changed files", "All files" };
         ExistsBox.ItemsSource = new[] { "Overwrite it", "Skip it", "Resume (continue a partial file)" };
-        ParallelBox.ItemsSource = new[] { 1, 2, 3, 4, 5, 6, 8, 10 };
+        ParallelBox.ItemsSource = vm.Queue.ParallelOptions;
         ScheduleBox.ItemsSource = new[] { "Not scheduled", "Every few minutes", "Every few hours", "Every day",
                                           "On chosen days of the week" };
 
