@@ -2,6 +2,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using SelreTra.Licensing;
+using SelreTra.Models;
 using SelreTra.Services;
 
 namespace SelreTra.Automation;
@@ -115,10 +116,10 @@ public static class Cli
             cts.Cancel();
         };
 
-        void Log(Models.LogKind kind, string text)
+        void Log(LogKind kind, string text)
         {
-            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {(kind == Models.LogKind.Error ? "ERROR " : "")}{text}";
-            (kind == Models.LogKind.Error ? error : output).WriteLine(line);
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {(kind == LogKind.Error ? "ERROR " : "")}{text}";
+            (kind == LogKind.Error ? error : output).WriteLine(line);
             JobLog.Append(line);
         }
 
@@ -127,18 +128,18 @@ public static class Cli
             var site = sites.Sites.FirstOrDefault(s => s.Id == job.SiteId);
             if (site is null)
             {
-                Log(Models.LogKind.Error, $"{job.Name}: its site is no longer in the Site Manager.");
+                Log(LogKind.Error, $"{job.Name}: its site is no longer in the Site Manager.");
                 return 3;
             }
 
-            Log(Models.LogKind.Status, $"--- {job.Name}: {job.Direction} {job.LocalPath} {(job.Direction == Models.TransferDirection.Upload ? "->" : "<-")} {site.DisplayName}:{job.RemotePath}");
+            Log(LogKind.Status, $"--- {job.Name}: {job.Direction} {job.LocalPath} {(job.Direction == TransferDirection.Upload ? "->" : "<-")} {site.DisplayName}:{job.RemotePath}");
             var result = await JobHost.CreateRunner(site.Clone(), settings, trust, audit, Log).RunAsync(job, site, ct);
             if (result.Error is not null && trust.LastRejection is { } why)
-                Log(Models.LogKind.Error, why + (why.Contains("has changed") ? " If the server really was changed, connect to it once in the app and choose \"Always trust\"." : " Connect to it once in the app and choose \"Always trust\", or add --trust-new."));
+                Log(LogKind.Error, why + (why.Contains("has changed") ? " If the server really was changed, connect to it once in the app and choose \"Always trust\"." : " Connect to it once in the app and choose \"Always trust\", or add --trust-new."));
             return result.ExitCode;
         }
 
-        void Notice(string text) => Log(Models.LogKind.Status, text);
+        void Notice(string text) => Log(LogKind.Status, text);
 
         switch (command)
         {
@@ -161,7 +162,7 @@ public static class Cli
                 TransferJob adhoc;
                 try
                 {
-                    adhoc = options.ToJob(command == "upload" ? Models.TransferDirection.Upload : Models.TransferDirection.Download, sites);
+                    adhoc = options.ToJob(command == "upload" ? TransferDirection.Upload : TransferDirection.Download, sites);
                 }
                 catch (ArgumentException ex)
                 {
@@ -188,7 +189,7 @@ public static class Cli
         if (!first) return 0;
         try
         {
-            using var watcher = new FolderWatcher((job, token) => runJob(job, token), log);
+            using var watcher = new FolderWatcher(runJob, log);
             watcher.SetJobs(jobs.Jobs);
 
             using var jobsFile = new FileSystemWatcher(AppPaths.DataDirectory, Path.GetFileName(JobStore.FilePath));

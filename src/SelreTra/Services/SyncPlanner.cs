@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using SelreTra.Models;
 using SelreTra.Protocols;
 
@@ -115,14 +116,12 @@ public static class SyncPlanner
 /// <summary>File masks: patterns separated by <c>;</c> or <c>,</c>.</summary>
 public sealed class FileMask
 {
-    private readonly System.Text.RegularExpressions.Regex[] _patterns;
+    private readonly Regex[] _patterns;
 
     public FileMask(string? mask) =>
         _patterns = (mask ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(p => System.Text.RegularExpressions.Regex.Escape(p)
-                .Replace("\\*", ".*").Replace("\\?", "."))
-            .Select(p => new System.Text.RegularExpressions.Regex("^" + p + "$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+            .Select(p => Regex.Escape(p).Replace("\\*", ".*").Replace("\\?", "."))
+            .Select(p => new Regex("^" + p + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             .ToArray();
 
     public bool Matches(string fileName) => _patterns.Length == 0 || _patterns.Any(p => p.IsMatch(fileName));

@@ -358,10 +358,8 @@ public sealed class TransferQueue : ObservableObject
             }
         }
 
-        var text = Items.Count == 0
+        Summary = Items.Count == 0
             ? "Queue: empty"
             : $"Queue: {_active.Count} active, {queued} queued, {done} completed, {failed} failed{(Paused ? " (paused)" : "")}";
-
-        Summary = text;
     }
 }

@@ -43,11 +43,7 @@ public partial class SyncWindow : Window
         var direction = UploadRadio.IsChecked == true
             ? TransferDirection.Upload : TransferDirection.Download;
 
-        var options = new SyncOptions(
-            SizeOnlyBox.IsChecked == true,
-            true,
-            "",
-            false);
+        var options = new SyncOptions(SizeOnly: SizeOnlyBox.IsChecked == true);
 
         var progress = new Progress<string>(text =>
         {
@@ -95,7 +91,7 @@ public partial class SyncWindow : Window
                 RemotePath = action.RemotePath,
                 Size = action.Size,
                 SourceModifiedUtc = action.SourceModifiedUtc,
-                ExistsOverride = Models.ExistsAction.Overwrite,
+                ExistsOverride = ExistsAction.Overwrite,
             });
         }
         DialogResult = true;
