@@ -267,8 +267,8 @@ public sealed class JobRunner
         }
 
         var note = "";
-        // <require verification> forces the check on regardless of what the job
-        // asked for, so a profile can guarantee that no file lands half-written.
+        // The policy's RequireVerification forces the check on regardless of what the
+        // job asked for, so an administrator can guarantee that no file lands half-written.
         if (job.Verify || Policy.Current.RequireVerification)
         {
             var check = await client.VerifyAsync(action.LocalPath, action.RemotePath, ct);

@@ -117,9 +117,9 @@ public partial class JobsWindow : Window
         var kind = (ScheduleKind)Math.Max(0, ScheduleBox.SelectedIndex);
 
         ExistsLabel.IsEnabled = ExistsBox.IsEnabled = ModeBox.SelectedIndex == 1;
-        var everyMinutes = kind is ScheduleKind.EveryMinutes or ScheduleKind.Hourly;
+        var hasInterval = kind is ScheduleKind.EveryMinutes or ScheduleKind.Hourly;
         IntervalLabel.Visibility = IntervalBox.Visibility = IntervalUnit.Visibility =
-            everyMinutes ? Visibility.Visible : Visibility.Collapsed;
+            hasInterval ? Visibility.Visible : Visibility.Collapsed;
         IntervalUnit.Text = kind == ScheduleKind.Hourly ? "hours" : "minutes";
         var dailyAt = kind is ScheduleKind.Daily or ScheduleKind.Weekly;
         TimeLabel.Visibility = TimeBox.Visibility = dailyAt ? Visibility.Visible : Visibility.Collapsed;

@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private static (ExistsAction Action, bool Remember) AskFileExists(
+    private static (ExistsAction Action, bool ApplyToAll) AskFileExists(
         TransferItem item, long existingSize, DateTime? existingModifiedUtc)
     {
         string Describe(long size, DateTime? utc)
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             message,
             new[] { "Overwrite", "Resume", "Skip" },
             "Do the same for the rest of this queue",
-            out bool remember);
+            out bool applyToAll);
 
         var action = answer switch
         {
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
             1 => ExistsAction.Resume,
             _ => ExistsAction.Skip
         };
-        return (action, remember);
+        return (action, applyToAll);
     }
 
     // ---- Quick connect -----------------------------------------------------
